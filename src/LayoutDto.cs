@@ -31,4 +31,13 @@ namespace memo_gallebex3
         public int ColSpan { get; set; } = 1; // 카드 합치기
         public int RowSpan { get; set; } = 1;
     }
+
+    /// <summary>나중에 보내기(오프라인 큐) 한 건 — queue.json.</summary>
+    public sealed class QueuedMsg
+    {
+        public string SessionId { get; set; } = "";
+        public string TabName { get; set; } = "";
+        public string Text { get; set; } = "";
+        public DateTime At { get; set; }
+    }
 }

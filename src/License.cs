@@ -311,3 +311,29 @@ internal static class License
         catch { /* 오프라인 등 — 다음 온라인 시 재시도 */ }
     }
 }
+
+/// <summary>서버 확인 결과.</summary>
+internal sealed record LicenseStatus(bool Active, DateTime? ExpiresAt, string Plan, string? Email)
+{
+    public static readonly LicenseStatus Free = new(false, null, "free", null);
+
+    /// <summary>활성이고 만료 전.</summary>
+    public bool IsActiveNow => Active && (ExpiresAt is not DateTime exp || exp > DateTime.UtcNow);
+}
+
+/// <summary>이 PC의 기기 ID — 한 번 만들어 Program.LocalDir에 보관.</summary>
+internal static class Device
+{
+    private static string? _id;
+
+    public static string Id => _id ??= Load();
+
+    private static string Load()
+    {
+        var file = Path.Combine(Program.LocalDir, "device_id.txt");
+        try { if (File.Exists(file)) { var s = File.ReadAllText(file).Trim(); if (s.Length > 0) return s; } } catch { }
+        var id = Guid.NewGuid().ToString("N");
+        try { Directory.CreateDirectory(Program.LocalDir); File.WriteAllText(file, id); } catch { }
+        return id;
+    }
+}

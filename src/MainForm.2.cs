@@ -38,7 +38,7 @@ sealed partial class MainForm : Form
         bar.Controls.Add(addBtn);
         bar.Controls.Add(EditBtn("＋ 브라우저", () => CreatePreviewPane(closeEditMode: false), C(31, 138, 63)));
         bar.Controls.Add(EditBtn("＋ 새 탭 (종류 선택)…", NewTabFlow));
-        bar.Controls.Add(EditBtn("✓ 편집 완료", ToggleLayoutMode, C(43, 43, 43)));
+        bar.Controls.Add(EditBtn("✓ 편집 완료", ToggleLayoutEdit, C(43, 43, 43)));
 
         _editBar.Controls.Add(bar);
     }

@@ -383,7 +383,7 @@ internal sealed partial class MainForm : Form
         SaveLayout();
     }
 
-    private void CloseTab(string id, bool confirm = true)
+    private void CloseTab(string id, bool confirm = true, bool save = true)
     {
         var t = _tabs.FirstOrDefault(x => x.Id == id);
         if (t == null) return;
@@ -423,7 +423,7 @@ internal sealed partial class MainForm : Form
             // With no sessions left, the status text above is set with _flashUntil at the largest
             // long value.
             _flashUntil = long.MaxValue;
-            SaveLayout();
+            if (save) SaveLayout();
             ScheduleCover();
             return;
         }
@@ -431,7 +431,7 @@ internal sealed partial class MainForm : Form
             _cur = _tabs[Math.Max(0, idx - 1)];
         RebuildTabStrip();
         RelayoutView();
-        SaveLayout();
+        if (save) SaveLayout();
         ScheduleCover();
     }
 

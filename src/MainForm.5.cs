@@ -313,7 +313,7 @@ internal sealed partial class MainForm : Form
         string name = SanitizeWsName(d.NewName);
         // Only layout and launch settings are stored. SessionId is always written empty, so a
         // restored workspace starts new conversations.
-        var ws = new WorkspaceDto
+        var ws = new LayoutDto
         {
             Cols = _gridCols, Rows = _gridRows,
             Panes = _tabs.Select(t => new PaneDto
@@ -337,12 +337,12 @@ internal sealed partial class MainForm : Form
     private void LoadWorkspace(string name, bool confirm = true)
     {
         if (!GateWorkspace()) return;
-        WorkspaceDto? ws;
+        LayoutDto? ws;
         try
         {
             // Any read or parse error becomes null. That, like an empty Panes list, stops the load
             // before any tab is closed.
-            ws = JsonSerializer.Deserialize<WorkspaceDto>(
+            ws = JsonSerializer.Deserialize<LayoutDto>(
                 File.ReadAllText(Path.Combine(WsDir, name + ".json")));
         }
         catch { ws = null; }
@@ -359,7 +359,7 @@ internal sealed partial class MainForm : Form
         }
         // ToList copies the list because CloseTab changes _tabs while the loop runs. The layout is
         // saved once at the end through SaveLayout.
-        foreach (var t in _tabs.ToList()) CloseTab(t.Id, save: false);
+        foreach (var t in _tabs.ToList()) CloseTab(t.Id, confirm: false, save: false);
 
         // The grid size is clamped to 1..20, so a stored 0 columns becomes 1 and 30 becomes 20.
         _gridCols = Math.Clamp(ws.Cols, 1, 20); _gridRows = Math.Clamp(ws.Rows, 1, 20);
@@ -437,12 +437,13 @@ internal sealed partial class MainForm : Form
 
     private async void CheckOnline()
     {
-        // 온라인 확인: api.anthropic.com:443에 TCP 연결 시도 (3s 타임아웃)
+        // 온라인 확인: api.anthropic.com:443에 TCP 연결 시도 (3s 타임아웃) — 대상은 MEMO_ONLINE_PROBE(host:port)로 바꿀 수 있다
         bool now;
         try
         {
             using var tcp = new System.Net.Sockets.TcpClient();
-            var task = tcp.ConnectAsync("api.anthropic.com", 443);
+            var probe = (Environment.GetEnvironmentVariable("MEMO_ONLINE_PROBE") ?? "api.anthropic.com:443").Split(':');
+            var task = tcp.ConnectAsync(probe[0], int.Parse(probe[1]));
             // Online means the connect task finished within 3 s and the client reports it is
             // connected. A failed connect leaves Connected false.
             now = await Task.WhenAny(task, Task.Delay(3000)) == task && tcp.Connected;
@@ -545,15 +546,21 @@ internal sealed partial class MainForm : Form
         foreach (var t in _tabs)
         {
             if (t.Pty == null || !t.Ready) continue;          // 실행 중인 것만
-            try { t.Pty.Dispose(); } catch { }
-            try { if (t.Pid > 0) System.Diagnostics.Process.GetProcessById(t.Pid).Kill(entireProcessTree: true); } catch { }
-            // Unlike a new conversation, SessionId is kept, so the restarted session continues the
-            // same conversation. Ready is not cleared here.
-            t.Pty = null;
-            Exec(t, "term&&term.reset()");
-            StartPty(t, (short)Math.Max(20, t.LastCols), (short)Math.Max(5, t.LastRows));
+            RestartPty(t);
         }
         FlashStatus("모든 세션 다시 시작 — 대화는 이어져요");
+    }
+
+    /// <summary>같은 세션 id로 CLI만 다시 띄운다.</summary>
+    private void RestartPty(TabInfo t)
+    {
+        try { t.Pty?.Dispose(); } catch { }
+        try { if (t.Pid > 0) System.Diagnostics.Process.GetProcessById(t.Pid).Kill(entireProcessTree: true); } catch { }
+        // Unlike a new conversation, SessionId is kept, so the restarted session continues the
+        // same conversation. Ready is not cleared here.
+        t.Pty = null;
+        Exec(t, "term&&term.reset()");
+        StartPty(t, (short)Math.Max(20, t.LastCols), (short)Math.Max(5, t.LastRows));
     }
 
     /// <summary>

@@ -186,7 +186,7 @@ internal sealed partial class MainForm : Form
             uint d = GetDpiForWindow(Handle);
             if (d > 0) return (int)d;
         }
-        return DeviceDpi;
+        return this.DeviceDpi;
     }
 
     /// <summary>
@@ -337,32 +337,32 @@ internal sealed partial class MainForm : Form
         _menu.Items.Add(Top("파일(&F)",
             Item("새 탭(&T)", (_, _) => NewTabFlow(), Keys.Control | Keys.T),
             Item("탭 닫기(&W)", (_, _) => CloseCurrentTab(), Keys.Control | Keys.W),
-            Item("세션 복제 · 같은 폴더(&D)", (_, _) => DuplicateTabFlow(), Keys.Control | Keys.Shift | Keys.D),
+            Item("세션 복제 · 같은 폴더(&D)", (_, _) => DuplicateTab(), Keys.Control | Keys.Shift | Keys.D),
             Item("이름 바꾸기(&R)", (_, _) => { if (_cur != null) RenameTab(_cur); }, Keys.F2),
             Sep(),
-            Item("이 탭 대화 새로 시작(&N)", (_, _) => { if (_cur != null) RestartTab(_cur); }),
+            Item("이 탭 대화 새로 시작(&N)", (_, _) => NewConversationForTab(_cur)),
             Sep(),
             wsMenu,
             Sep(),
-            Item("대화 내보내기(&E)…", (_, _) => ExportCurrentTab()),
+            Item("대화 내보내기(&E)…", (_, _) => ExportTranscript()),
             Sep(),
-            Item("업데이트 확인(&U)", (_, _) => _ = CheckForUpdateFlow(silent: false)),
+            Item("업데이트 확인(&U)", (_, _) => CheckUpdate()),
             Sep(),
             Item("창 닫기 · 최소화 (세션 유지)", (_, _) => Close()),
             Item("끝내기(&X)", (_, _) => ReallyQuit(finalCleanup: true))));
 
         // 편집
         var edit = Top("편집(&E)",
-            Item("복사(&C)", (_, _) => DoCopy()),
-            Item("붙여넣기(&P)", (_, _) => DoPaste()),
+            Item("복사(&C)", (_, _) => CopySelection()),
+            Item("붙여넣기(&P)", (_, _) => PasteToTab(_cur)),
             Sep(),
             Item("찾기(&F)…", (_, _) => DoFind()),
             Sep(),
-            ProItem("🔗 이 세션 미리보기 열기 (로컬 웹)", (_, _) => OpenLocalPreview()),
-            Item("🔑 Gallebex 로그인 (/login)", (_, _) => GallebexLogin()),
+            ProItem("🔗 이 세션 미리보기 열기 (로컬 웹)", (_, _) => { if (_cur != null) OpenPreviewFor(_cur); }),
+            Item("🔑 Gallebex 로그인 (/login)", (_, _) => { if (_cur != null) StartGallebexLogin(_cur); }),
             Sep(),
             Item("여러 세션에 보내기(&B)…", (_, _) => BroadcastFlow()),
-            Item("나중에 보내기 · 오프라인 큐(&L)…", (_, _) => ShowQueueDialog()),
+            Item("나중에 보내기 · 오프라인 큐(&L)…", (_, _) => QueueFlow()),
             Item("브라우저 주소 바꾸기(&U)…", (_, _) => ChangeBrowserUrl()),
             Sep(),
             Item("모두 선택(&A)", (_, _) => DoSelectAll()));
@@ -377,7 +377,7 @@ internal sealed partial class MainForm : Form
         {
             // Each design item's click handler captures its own id.
             var id = d.Id;
-            var item = Item(d.Name, (_, _) => SetDesign(id));
+            var item = Item(d.Name, (_, _) => ApplyDesignChoice(id));
             item.Checked = _ui.Design == id;
             _designItems.Add(item);
             design.DropDownItems.Add(item);
@@ -385,20 +385,20 @@ internal sealed partial class MainForm : Form
         var skin = new ToolStripMenuItem("터미널 스킨(&S)");
         foreach (var (id, name, swatch) in Skins)
         {
-            var item = Item(name, (_, _) => SetSkin(id));
+            var item = Item(name, (_, _) => ApplySkin(id));
             item.Checked = _ui.Skin == id;
             _skinItems.Add(item);
             skin.DropDownItems.Add(item);
         }
         _menu.Items.Add(Top("서식(&O)",
-            Item("글꼴 크게", (_, _) => ChangeFont(+1), Keys.Control | Keys.Oemplus),
-            Item("글꼴 작게", (_, _) => ChangeFont(-1), Keys.Control | Keys.OemMinus),
-            Item("기본 크기", (_, _) => ChangeFont(0)),
+            Item("글꼴 크게", (_, _) => SetFont(_fsize + 1), Keys.Control | Keys.Oemplus),
+            Item("글꼴 작게", (_, _) => SetFont(_fsize - 1), Keys.Control | Keys.OemMinus),
+            Item("기본 크기", (_, _) => SetFont(12)),
             Sep(),
             design,
             skin,
             Sep(),
-            Item("내 질문 색 바꾸기(&Q)…", (_, _) => PickMyColor()),
+            Item("내 질문 색 바꾸기(&Q)…", (_, _) => PickQuestionColor()),
             Item("내 질문 색 기본으로", (_, _) => ResetMyColor())));
 
         // 보기
@@ -422,7 +422,7 @@ internal sealed partial class MainForm : Form
             Sep(),
             _panicMenuItem = Item("지금 바로 가리기", (_, _) => TogglePanic()),
             _decoyMenuItem,
-            Item("가림막 메모 내용 편집…", (_, _) => EditDecoyMemo()),
+            Item("가림막 메모 내용 편집…", (_, _) => EditDecoy()),
             Sep(),
             Item("전체 화면", (_, _) => ToggleFullscreen(), Keys.F11));
         // Toggles can change state outside this menu, so check marks and enabled states are synced
@@ -435,7 +435,7 @@ internal sealed partial class MainForm : Form
             _panicMenuItem.Enabled = _cur != null;
             _decoyMenuItem.Checked = _ui.DecoyEnabled;
             _remoteMenuItem.Enabled = _cur != null;
-            _remoteMenuItem.Checked = _cur?.Remote.Enabled ?? false;
+            _remoteMenuItem.Checked = _cur?.Remote ?? false;
         };
         _menu.Items.Add(viewMenu);
 
@@ -477,7 +477,7 @@ internal sealed partial class MainForm : Form
             // Copies the loop index for the click closure; Tag also stores the mode index on the
             // item.
             int idx = i;
-            var mi = Item(PermModes[i].Item2, (_, _) => SelectPerm(idx));
+            var mi = Item(PermModes[i].Item2, (_, _) => SwitchPerm(idx));
             mi.Tag = idx;
             _modeItems.Add(mi);
             perm.DropDownItems.Add(mi);
@@ -490,9 +490,9 @@ internal sealed partial class MainForm : Form
 
         // 창
         _menu.Items.Add(Top("창(&W)",
-            Nav("다음 세션", "Ctrl+Tab", (_, _) => CycleTab(1)),
-            Nav("이전 세션", "Ctrl+Shift+Tab", (_, _) => CycleTab(-1)),
-            Nav("직전 세션 토글", "Ctrl+0", (_, _) => JumpToLast()),
+            Nav("다음 세션", "Ctrl+Tab", (_, _) => NavStep(1)),
+            Nav("이전 세션", "Ctrl+Shift+Tab", (_, _) => NavStep(-1)),
+            Nav("직전 세션 토글", "Ctrl+0", (_, _) => NavLast()),
             Nav("n번째 세션으로", "Ctrl+1~9", (_, _) => { }),
             Sep(),
             Nav("타일 확대/복귀 (레이아웃)", "Alt+Z", (_, _) => ToggleZoom()),

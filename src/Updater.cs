@@ -45,8 +45,8 @@ internal static class Updater
         using (var resp = await _dl.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
         {
             resp.EnsureSuccessStatusCode();
-            await using var src = await resp.Content.ReadAsStreamAsync();
-            await using var dst = File.Create(setup);
+            using var src = await resp.Content.ReadAsStreamAsync();
+            using var dst = File.Create(setup);
             await src.CopyToAsync(dst);
         }
         Process.Start(new ProcessStartInfo { FileName = setup, UseShellExecute = true });

@@ -11,4 +11,4 @@ runner=$(echo ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.con
 out=$PWD/tests/bin/Debug/net48
 export HOME=$(mktemp -d)   # 사용자의 파일은 건드리지 않는다
 bash stubs/install.sh "$out"
-xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner" "$out/memo_gallebex3.Tests.dll" "$@"
+xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner" "$out/memo_gallebex3.Tests.dll" -noshadow "$@"

@@ -478,8 +478,11 @@ sealed partial class MainForm : Form
                         : seg.Contains("Sonnet") ? "sonnet" : seg.Contains("Haiku") ? "haiku" : null;
                     if (found != null) t.Model = found;
                 }
-                if (t.Agent == "gallebex" && _loginClipTarget != t && txt.Contains("Paste code here")) // 로그인 링크 → 클립보드 (코드 단계)
-                { _loginClipTarget = t; _loginClipUntil = DateTime.Now.AddMinutes(3); }
+                if (t.Agent == "gallebex" && txt.Contains("Paste code here")) // 로그인 링크 → 클립보드 (코드 단계)
+                {
+                    txt = "";   // 한 번만: 꼬리에 남은 안내가 로그인 뒤에 감시를 다시 켜지 않게
+                    if (_loginClipTarget != t) BeginInvoke(new Action(() => WatchLoginClipboard(t)));
+                }
                 t.OutTail = txt.Length > 256 ? txt[^256..] : txt;
             }
             catch { }

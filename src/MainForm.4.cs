@@ -194,6 +194,7 @@ var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw)
             {
                 SwapCells(_dragT, target);
                 RelayoutView();
+                SaveLayout();
             }
             _dragT = null;
         };
@@ -325,11 +326,17 @@ var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw)
     private void StartGallebexLogin(TabInfo t)
     {
         if (t?.Pty == null) return;
+        WatchLoginClipboard(t);
+        InjectLine(t, "/login");
+        FlashStatus("브라우저에서 로그인 후 '코드 복사'를 누르면 자동 입력돼요");
+    }
+
+    /// <summary>t의 로그인 코드 감시를 켠다 — 지금 클립보드에 있는 글은 코드로 치지 않는다.</summary>
+    private void WatchLoginClipboard(TabInfo t)
+    {
         _loginClipTarget = t;
         _loginClipUntil = DateTime.Now.AddMinutes(3);
         try { _clipSeen = Clipboard.ContainsText() ? Clipboard.GetText().Trim() : ""; } catch { _clipSeen = ""; }
-        InjectLine(t, "/login");
-        FlashStatus("브라우저에서 로그인 후 '코드 복사'를 누르면 자동 입력돼요");
     }
 
     /// <summary>

@@ -530,9 +530,9 @@ internal sealed partial class MainForm : Form
         SaveQueue();
         try { t.Pty?.Dispose(); } catch { }
         // The old PTY is disposed and its whole process tree killed before a new one starts.
-        // Clearing Ready makes queue flushes skip the tab until it is up again.
+        // Ready stays set: the page sends "ready" only once, and the new CLI starts right below.
         try { if (t.Pid > 0) System.Diagnostics.Process.GetProcessById(t.Pid).Kill(entireProcessTree: true); } catch { }
-        t.Pty = null; t.Ready = false;
+        t.Pty = null;
         Exec(t, "term&&term.reset()");
         // The PTY restarts at the last known size with a floor of 20×5, so LastCols of 0 gives 20
         // columns.

@@ -128,14 +128,15 @@ internal static class Ui
 
     public static T Get<T>(object o, string name) => (T)Field(o, name)!;
 
+    /// <summary>o가 Type이면 그 정적 필드.</summary>
     public static object? Field(object o, string name)
     {
-        for (var ty = o.GetType(); ty != null; ty = ty.BaseType)
-            if (ty.GetField(name, Any) is FieldInfo fi) return fi.GetValue(o);
+        for (var ty = o as Type ?? o.GetType(); ty != null; ty = ty.BaseType)
+            if (ty.GetField(name, Any) is FieldInfo fi) return fi.GetValue(o is Type ? null : o);
         throw new MissingFieldException(o.GetType().Name, name);
     }
 
-    public static void Set(object o, string name, object? v) => o.GetType().GetField(name, Any)!.SetValue(o, v);
+    public static void Set(object o, string name, object? v) => (o as Type ?? o.GetType()).GetField(name, Any)!.SetValue(o is Type ? null : o, v);
 
     public static object? Call(object o, string name, params object?[] args)
     {

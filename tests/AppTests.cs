@@ -11,14 +11,6 @@ public class AppTests
 {
     const string CoverOn = "{\"k\":\"cover\",\"on\":true}", CoverOff = "{\"k\":\"cover\",\"on\":false}";
     static string Today => DateTime.Now.ToString("yyyy-MM-dd");
-    /// <summary>첫 세션 — CLI가 배너를 낼(입력을 받을) 때까지 기다린다.</summary>
-    static TabInfo Cli(MainForm f)
-    {
-        var t = Ui.Tabs(f)[0];
-        Ui.Wait(() => Ui.Pane(t).Contains("Gallebex Code"), what: "CLI 배너");
-        return t;
-    }
-
     static string Last(TabInfo t) => Ui.Pane(t).Split('\n').Last();
     static string LocalFile(string name) => Path.Combine(Program.LocalDir, name);
     static JsonElement UiJson() => JsonDocument.Parse(File.ReadAllText(LocalFile("ui.json"))).RootElement.Clone();
@@ -128,7 +120,7 @@ public class AppTests
         var f = Ui.Open();
         try
         {
-            var t = Cli(f);
+            var t = Ui.Tabs(f)[0];
             var tray = Ui.Get<NotifyIcon>(f, "_tray");
             var items = tray.ContextMenuStrip.Items;
             Assert.Equal(new[] { "열기(&O)", "지금 바로 가리기(&M)", "", "끝내기(&X)" }, items.Cast<ToolStripItem>().Select(i => i.Text));
@@ -232,7 +224,7 @@ public class AppTests
         var f = Ui.Open();
         try
         {
-            var t = Cli(f);
+            var t = Ui.Tabs(f)[0];
             int balloons = 0;
             Ui.Get<NotifyIcon>(f, "_tray").BalloonTipShown += (_, _) => balloons++;
             Ui.Set(f, "_appActive", false);
@@ -288,7 +280,7 @@ public class AppTests
         var f = Ui.Open();
         try
         {
-            var t = Cli(f);
+            var t = Ui.Tabs(f)[0];
             int port = HookPort();
             Post(port, "busy", Ev(t.SessionId));
             Ui.Wait(() => t.HookState == 1, what: "busy");
@@ -315,7 +307,7 @@ public class AppTests
         var f = OpenWith("queue.json", "[{\"SessionId\":\"gone\",\"TabName\":\"a\",\"Text\":\"later\"}]");
         try
         {
-            var t = Cli(f);
+            var t = Ui.Tabs(f)[0];
             var right = Ui.Get<Label>(f, "_rightLbl");
             // 오프라인이 되면 오른쪽에 오프라인·대기 수, 왼쪽엔 몇 초간 알림
             Ui.Wait(() => right.Text == "🔌 오프라인    📤 대기 1    UTF-8    100%", what: "네트워크·큐 라벨");

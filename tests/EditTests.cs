@@ -10,13 +10,6 @@ public class EditTests
     static string Right(MainForm f) => Ui.Get<Label>(f, "_rightLbl").Text;
     static string QueueJson => File.ReadAllText(Path.Combine(Program.LocalDir, "queue.json"));
 
-    /// <summary>CLI 대역이 첫 프롬프트를 낼 때까지 (그 전에 친 글은 줄 편집에 들어가지 않는다).</summary>
-    static TabInfo Prompt(TabInfo t)
-    {
-        Ui.Wait(() => Ui.Pane(t).Contains("conversation\n> "), what: "CLI 프롬프트");
-        return t;
-    }
-
     /// <summary>새 탭 대화상자에 답해 두 번째 세션을 열고 준비될 때까지 기다린다 (custom이면 직접 입력 명령).</summary>
     static TabInfo AddSession(MainForm f, string? custom = null)
     {
@@ -28,7 +21,7 @@ public class EditTests
         Ui.Menu(f, "파일", "새 탭").PerformClick();
         var t = Ui.Tabs(f).Last();
         Ui.Wait(() => t.Ready && t.Pty != null, what: "새 세션 준비");
-        return custom == null ? Prompt(t) : t;
+        return custom == null ? Ui.Prompt(t) : t;
     }
 
     /// <summary>온라인 확인 대상을 이 기계의 리스너로 돌리고 확인을 돌린다.</summary>
@@ -55,7 +48,7 @@ public class EditTests
         var f = Ui.Open();
         try
         {
-            var t = Prompt(Ui.Tabs(f)[0]);
+            var t = Ui.Tabs(f)[0];
             Ui.Type(t, "export me");
             Ui.Wait(() => Ui.Pane(t).Contains("you asked \"export me\""), what: "CLI 답");
             Ui.AnswerSave(path);
@@ -75,7 +68,7 @@ public class EditTests
         var f = Ui.Open();
         try
         {
-            var t = Prompt(Ui.Tabs(f)[0]);
+            var t = Ui.Tabs(f)[0];
             // 찾기 → 그 줄이 선택되고, 복사하면 그 줄만 클립보드로
             Ui.Answer<RenameDialog>(d => { Ui.Get<TextBox>(d, "_box").Text = "stand-in"; Ok(d); });
             Ui.Menu(f, "편집", "찾기").PerformClick();
@@ -160,7 +153,7 @@ public class EditTests
         var f = Ui.Open();
         try
         {
-            var t = Prompt(Ui.Tabs(f)[0]);
+            var t = Ui.Tabs(f)[0];
             Ui.Menu(f, "편집", "🔑").PerformClick();
             Ui.Wait(() => Ui.Pane(t).Contains("Paste code here"), what: "/login");
             Clipboard.SetText("not a code");   // 코드 모양이 아니면 넣지 않는다
@@ -180,7 +173,7 @@ public class EditTests
         try
         {
             // 메뉴 없이 /login을 직접 쳐도 CLI 출력의 "Paste code here"가 감시를 켠다 — 있던 글은 넣지 않는다
-            var t = Prompt(Ui.Tabs(f)[0]);
+            var t = Ui.Tabs(f)[0];
             Ui.Type(t, "/login");
             Ui.Wait(() => Ui.Pane(t).Contains("Paste code here") && Ui.Get<string>(f, "_clipSeen") == old, what: "/login");
             Clipboard.SetText("ZYXWVUTSRQPONMLKJIHGFEDCBA");
@@ -200,7 +193,7 @@ public class EditTests
         var f = Ui.Open();
         try
         {
-            var a = Prompt(Ui.Tabs(f)[0]);
+            var a = Ui.Tabs(f)[0];
             var b = AddSession(f);
             // 빈 메시지, 아무도 안 고름 → 아무 일 없음
             Ui.Answer<BroadcastDialog>(Ok);
@@ -230,7 +223,7 @@ public class EditTests
         TcpListener? l = null;
         try
         {
-            var t = Prompt(Ui.Tabs(f)[0]);
+            var t = Ui.Tabs(f)[0];
             Ui.Wait(() => Right(f).Contains("오프라인"), what: "오프라인");
             Queue(f, "sent later");
             Ui.Menu(f, "편집", "나중에 보내기").PerformClick();
@@ -254,7 +247,7 @@ public class EditTests
         TcpListener? l = null;
         try
         {
-            var t = Prompt(Ui.Tabs(f)[0]);
+            var t = Ui.Tabs(f)[0];
             Ui.Menu(f, "보기", "레이아웃 편집").PerformClick();
             Ui.Get<Panel>(f, "_editBar").Controls[0].Controls.OfType<Button>().First(b => b.Text == "＋ 브라우저").PerformClick();
             var w = Ui.Tabs(f).Last();

@@ -24,7 +24,7 @@ public class LayoutTests
             Nav(f, new { k = "nav", a = "zoom" });
             Ui.Wait(() => Ui.Get<TabInfo?>(f, "_zoom") == a, what: "확대");
             Assert.False(b.View!.Visible);
-            Assert.True(Key(f, Keys.Alt | Keys.Z));
+            Assert.True(Ui.Key(f, Keys.Alt | Keys.Z));
             Assert.Null(Ui.Get<TabInfo?>(f, "_zoom"));
             // Alt+→ → 오른쪽 칸, Ctrl+Shift+L → 메인 + 오른쪽 스택
             Nav(f, new { k = "nav", a = "dir", d = "right" });
@@ -82,13 +82,13 @@ public class LayoutTests
             Assert.Same(c, Ui.Cur(f));
             Ui.Menu(f, "창", "직전 세션").PerformClick();
             Assert.Same(a, Ui.Cur(f));
-            Assert.True(Key(f, Keys.Control | Keys.D2));
+            Assert.True(Ui.Key(f, Keys.Control | Keys.D2));
             Assert.Same(b, Ui.Cur(f));
-            Key(f, Keys.Control | Keys.D9);   // 없는 번호는 그대로
+            Ui.Key(f, Keys.Control | Keys.D9);   // 없는 번호는 그대로
             Assert.Same(b, Ui.Cur(f));
-            Key(f, Keys.Control | Keys.D0);
+            Ui.Key(f, Keys.Control | Keys.D0);
             Assert.Same(a, Ui.Cur(f));
-            Key(f, Keys.Control | Keys.Shift | Keys.Tab);
+            Ui.Key(f, Keys.Control | Keys.Shift | Keys.Tab);
             Assert.Same(c, Ui.Cur(f));
             // 창 > 현재 창 위치·크기 기억 / 기억한 위치·크기로
             f.Bounds = new Rectangle(40, 30, 1000, 700);
@@ -319,8 +319,6 @@ public class LayoutTests
             (t[i].Col, t[i].Row, t[i].ColSpan, t[i].RowSpan, t[i].Placed) = (v[0], v[1], v[2], v[3], cells[i] != "");
         }
     }
-
-    private static bool Key(MainForm f, Keys k) => (bool)Ui.Call(f, "ProcessCmdKey", new Message(), k)!;
 
     /// <summary>첫 세션의 터미널 페이지가 앱에 보내는 메시지.</summary>
     private static void Nav(MainForm f, object msg) { Ui.Tabs(f)[0].View!.CoreWebView2.Send(msg); Ui.Pump(50); }

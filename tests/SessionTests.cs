@@ -11,14 +11,6 @@ public class SessionTests
 {
     static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
-    // 단축키: 창이 키를 받았을 때처럼 ProcessCmdKey로
-    static void Key(MainForm f, Keys k)
-    {
-        var m = Message.Create(f.Handle, 0x100, (IntPtr)(int)(k & Keys.KeyCode), IntPtr.Zero);
-        Ui.Call(f, "ProcessCmdKey", m, k);
-        Ui.Pump(30);
-    }
-
     // 탭 줄의 i번째 탭(close면 그 ✕)을 마우스로
     static void ClickTab(MainForm f, int i, bool close, int clicks = 1)
     {
@@ -38,8 +30,6 @@ public class SessionTests
         Ui.Get<TextBox>(d, "_custom").Text = custom;
         d.AcceptButton.PerformClick();
     });
-
-    static void Prompt(TabInfo t) => Ui.Wait(() => t.Ready && Ui.Pane(t).Contains("\n> "), what: "CLI 프롬프트");
 
     [Fact]
     public void StartOptionsWritePtyLogAndWorkspaceIsProOnly()
@@ -88,7 +78,7 @@ public class SessionTests
             var t = Ui.Tabs(f)[1];
             Assert.Same(t, Ui.Cur(f));
             Assert.Equal(("작업", "gallebex"), (t.Name, t.Agent));
-            Prompt(t);
+            Ui.Prompt(t);
             Assert.Contains("remote 작업", Ui.Pane(t));
             Ui.Type(t, "hello world");
             Ui.Wait(() => Ui.Pane(t).Contains("● #1: you asked \"hello world\" (2 words, 11 characters)."), what: "CLI 답");
@@ -145,22 +135,22 @@ public class SessionTests
         try
         {
             var g = Ui.Tabs(f)[0];
-            Prompt(g);
+            Ui.Prompt(g);
             Ui.Wait(() => Ui.Status(f) == "○ 대기 중", what: "대기");
             string ask = "";
             Ui.AnswerBox(DialogResult.No, s => ask = s);
-            Key(f, Keys.Control | Keys.W);
+            Ui.Key(f, Keys.Control | Keys.W);
             Assert.Equal($"'{g.Name}' 세션을 닫을까요?", ask);
             Ui.Type(g, "잠깐");
             Ui.Wait(() => Ui.Status(f).StartsWith("● 작업 중"), what: "작업 중");
             Ui.AnswerBox(DialogResult.No, s => ask = s);
-            Key(f, Keys.Control | Keys.W);
+            Ui.Key(f, Keys.Control | Keys.W);
             Assert.Contains("⚠ 지금 작업 중이에요", ask);
             Assert.Single(Ui.Tabs(f));
 
             // 곧바로 죽는 CLI: 탭은 남고 칸에 경고
             AnswerNewTab(null, 6, "exit 3");
-            Key(f, Keys.Control | Keys.T);
+            Ui.Key(f, Keys.Control | Keys.T);
             var c = Ui.Tabs(f)[1];
             Assert.Equal(("custom", "exit 3"), (c.Agent, c.Custom));
             Ui.Wait(() => Ui.Pane(c).Contains("⚠ 이 CLI가 예기치 않게 종료됐어요."), what: "경고");
@@ -194,12 +184,12 @@ public class SessionTests
             var s = Ui.Tabs(f)[0];
             string dir = Directory.CreateDirectory(Path.Combine(Home, "복제폴더")).FullName;
             s.WorkDir = dir;
-            Key(f, Keys.Control | Keys.Shift | Keys.D);
+            Ui.Key(f, Keys.Control | Keys.Shift | Keys.D);
             var d = Ui.Tabs(f)[1];
             Assert.Equal((dir, s.Agent, s.Mode, s.Remote), (d.WorkDir, d.Agent, d.Mode, d.Remote));
             Assert.NotEqual(s.SessionId, d.SessionId);
             Assert.StartsWith($"'{s.Name}' 복제", Ui.Status(f));
-            Prompt(d);
+            Ui.Prompt(d);
             Assert.Contains("session " + d.SessionId, Ui.Pane(d));
             Ui.Type(d, "!pwd");
             Ui.Wait(() => Ui.Pane(d).Contains("(y/n)"), what: "권한 질문");
@@ -220,7 +210,7 @@ public class SessionTests
             void Answer(string name) => Ui.Answer<RenameDialog>(d => { Ui.Get<TextBox>(d, "_box").Text = name; d.AcceptButton.PerformClick(); });
 
             Answer("  새 이름 ");
-            Key(f, Keys.F2);
+            Ui.Key(f, Keys.F2);
             Assert.Equal(("새 이름", "새 이름"), (t.Name, t.Item.Title));
             Assert.StartsWith("새 이름 - 메모", f.Text);
             Assert.Equal("새 이름", Saved());
@@ -242,7 +232,7 @@ public class SessionTests
         try
         {
             var t = Ui.Tabs(f)[0];
-            Prompt(t);
+            Ui.Prompt(t);
             string old = t.SessionId;
             Ui.Wait(() => !Ui.Get<bool>(f, "_online"), what: "오프라인");
             Ui.Answer<QueueDialog>(d => { Ui.Get<TextBox>(d, "_msg").Text = "다음 할 일"; d.DialogResult = DialogResult.OK; });

@@ -26,6 +26,7 @@ internal static class Ui
         var form = new MainForm { Size = new Size(1000, 700) };
         form.Show();
         Wait(() => Tabs(form).All(t => t.Ready), what: "세션 준비");
+        foreach (var t in Tabs(form).Where(t => t.Agent == "gallebex")) Prompt(t);
         return form;
     }
 
@@ -116,6 +117,21 @@ internal static class Ui
             items = it.DropDownItems;
         }
         return it!;
+    }
+
+    /// <summary>CLI 대역이 프롬프트를 낼 때까지 (그 전에 친 글은 줄 편집에 들어가지 않는다).</summary>
+    public static TabInfo Prompt(TabInfo t)
+    {
+        Wait(() => t.Ready && Pane(t).Contains("\n> "), what: "CLI 프롬프트");
+        return t;
+    }
+
+    /// <summary>단축키: 창이 키를 받았을 때처럼 ProcessCmdKey로 (Mono는 Ctrl 상태를 실제 키보드에서 읽는다).</summary>
+    public static bool Key(MainForm f, Keys k)
+    {
+        var r = (bool)Call(f, "ProcessCmdKey", Message.Create(f.Handle, 0x100, (IntPtr)(int)(k & Keys.KeyCode), IntPtr.Zero), k)!;
+        Pump(30);
+        return r;
     }
 
     /// <summary>세션 칸에 사용자처럼 한 줄 입력.</summary>

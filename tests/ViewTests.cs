@@ -11,24 +11,12 @@ public class ViewTests
     static string Msg(string json) => "\n" + json;   // 칸의 마지막 줄 = 앱이 마지막으로 보낸 메시지
     static void Is(Color want, Color got) => Assert.Equal(want.ToArgb(), got.ToArgb());
 
-    /// <summary>단축키를 창에 (Ctrl 상태는 Mono가 실제 키보드에서 읽으므로 ProcessCmdKey로 바로).</summary>
-    static void Key(MainForm f, Keys k)
-        => Ui.Call(f, "ProcessCmdKey", Message.Create(f.Handle, 0x100, (IntPtr)(int)(k & Keys.KeyCode), IntPtr.Zero), k);
-
     /// <summary>메뉴를 열었다 닫고(DropDownOpening) 체크된 항목들.</summary>
     static string[] Checked(ToolStripMenuItem m)
     {
         m.ShowDropDown();
         m.HideDropDown();
         return m.DropDownItems.OfType<ToolStripMenuItem>().Where(i => i.Checked).Select(i => i.Text).ToArray();
-    }
-
-    /// <summary>첫 세션 — CLI 배너가 뜬 뒤에야 입력이 한 줄로 닿는다.</summary>
-    static TabInfo Cli(MainForm f)
-    {
-        var t = Ui.Tabs(f)[0];
-        Ui.Wait(() => Ui.Pane(t).Contains("Gallebex Code"), what: "CLI 배너");
-        return t;
     }
 
     /// <summary>파일 > 새 탭에서 직접 입력 명령 세션을 하나 더.</summary>
@@ -56,10 +44,10 @@ public class ViewTests
             var t = Ui.Tabs(f)[0];
             Ui.Menu(f, "서식", "글꼴 크게").PerformClick();
             Assert.EndsWith(Msg("{\"k\":\"font\",\"size\":13}"), Ui.Pane(t));
-            for (int i = 0; i < 6; i++) Key(f, Keys.Control | Keys.OemMinus);   // 13 → 7이 아니라 8에서 멈춤
+            for (int i = 0; i < 6; i++) Ui.Key(f, Keys.Control | Keys.OemMinus);   // 13 → 7이 아니라 8에서 멈춤
             Assert.EndsWith(Msg("{\"k\":\"font\",\"size\":8}"), Ui.Pane(t));
             Assert.Equal(8, Json(UiFile).GetProperty("FontSize").GetInt32());
-            Key(f, Keys.Control | Keys.Oemplus);
+            Ui.Key(f, Keys.Control | Keys.Oemplus);
             Assert.EndsWith(Msg("{\"k\":\"font\",\"size\":9}"), Ui.Pane(t));
             Ui.Menu(f, "서식", "기본 크기").PerformClick();
             Assert.EndsWith(Msg("{\"k\":\"font\",\"size\":12}"), Ui.Pane(t));
@@ -108,7 +96,7 @@ public class ViewTests
         var f = Ui.Open();
         try
         {
-            var t = Cli(f);
+            var t = Ui.Tabs(f)[0];
             Ui.Menu(f, "보기", "포커스 잃으면 가리기").PerformClick();   // 상자가 떠도 가림 메시지가 마지막 줄을 덮지 않게
             Ui.Type(t, "hi");
             Ui.Wait(() => Ui.Pane(t).Contains("● #1"), what: "첫 답");
@@ -150,7 +138,7 @@ public class ViewTests
         var f = Ui.Open();
         try
         {
-            var t = Cli(f);
+            var t = Ui.Tabs(f)[0];
             var view = Ui.Menu(f, "보기");
             var item = Ui.Menu(f, "보기", "원격으로 보기");
             bool Saved() => Json(Path.Combine(Program.LocalDir, "layout.json")).GetProperty("Panes")[0].GetProperty("Remote").GetBoolean();
@@ -176,11 +164,11 @@ public class ViewTests
         var f = Ui.Open();
         try
         {
-            var t1 = Cli(f);
+            var t1 = Ui.Tabs(f)[0];
             var t2 = AddCustom(f, "cat");
             Assert.Same(t2, Ui.Cur(f));
             Ui.Type(t1, "!echo hi");   // 권한 질문 → Notification 후크
-            Key(f, Keys.Control | Keys.G);
+            Ui.Key(f, Keys.Control | Keys.G);
             var dash = Assert.Single(Application.OpenForms.OfType<DashboardForm>());
             var list = dash.Controls.OfType<ListView>().Single();
             string State(int i) => list.Items[i].SubItems[1].Text;
@@ -209,7 +197,7 @@ public class ViewTests
         var f = Ui.Open();
         try
         {
-            var t = Cli(f);
+            var t = Ui.Tabs(f)[0];
             var model = Ui.Menu(f, "모델");
             Ui.Menu(f, "모델", "Opus").PerformClick();
             Ui.Wait(() => Ui.Pane(t).Contains("Set model to Opus"), what: "모델 바뀜");
@@ -231,7 +219,7 @@ public class ViewTests
         var f = Ui.Open();
         try
         {
-            var t = Cli(f);
+            var t = Ui.Tabs(f)[0];
             var perm = Ui.Menu(f, "권한");
             string[] Modes() => Regex.Matches(Ui.Pane(t), @"⏵⏵ (\w+) mode").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
             Assert.Equal(new[] { "자동" }, Checked(perm));   // 새 세션은 auto (3번)

@@ -68,14 +68,14 @@ sealed partial class MainForm : Form
 
     string LayoutFile => Path.Combine(Program.LocalDir, "layout.json");
 
-    /// 타일끼리 영역이 겹치는가
+    /// 배치된 타일끼리 영역이 겹치는가 (탭 보기에서 아직 배치 안 된 탭은 빼고)
     bool HasOverlap()
     {
         for (int i = 0; i < _tabs.Count; i++)
             for (int j = i + 1; j < _tabs.Count; j++)
             {
                 var a = _tabs[i]; var b = _tabs[j];
-                if (a.Col < b.Col + b.ColSpan && b.Col < a.Col + a.ColSpan && a.Row < b.Row + b.RowSpan && b.Row < a.Row + a.RowSpan)
+                if (a.Placed && b.Placed && a.Col < b.Col + b.ColSpan && b.Col < a.Col + a.ColSpan && a.Row < b.Row + b.RowSpan && b.Row < a.Row + a.RowSpan)
                     return true;
             }
         return false;
@@ -179,6 +179,7 @@ sealed partial class MainForm : Form
                 t.Placed = true;
             }
             ClampPanes();
+            if (HasOverlap()) foreach (var t in _tabs) t.Placed = false;   // 배치 전에 저장된 탭들: 격자에 들어갈 때 다시 배치
             _cur = _tabs.FirstOrDefault();
             RebuildTabStrip();
             UpdateTitle();

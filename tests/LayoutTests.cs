@@ -128,6 +128,8 @@ public class LayoutTests
         try
         {
             Web(f, "문서");
+            Ui.Call(f, "SaveLayout");   // 탭 보기: 아직 배치 안 된 탭도 저장된다
+            Assert.Equal(2, JsonSerializer.Deserialize<LayoutDto>(File.ReadAllText(LayoutFile))!.Panes.Count);
             Ui.Call(f, "EnterGridView");
             Ui.Call(f, "SetGrid", 10, 5);
             Strip(f, TabStrip.Part.Tab, MouseButtons.Right, 1);   // 오른쪽 클릭 = 고정

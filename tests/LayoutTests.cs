@@ -46,6 +46,7 @@ public class LayoutTests
             Cursor.Position = content.PointToScreen(new Point((int)(7 * cw), 100));
             Mouse(b.Band!, "Up", new Point(20, 5));
             Assert.Equal(("6,0,2,4", "0,0,6,4"), (P(b), P(a)));
+            Assert.Equal(6, JsonSerializer.Deserialize<LayoutDto>(File.ReadAllText(LayoutFile))!.Panes[1].Col);   // 자리 바꿈도 저장
             // 보기 > 레이아웃 편집: 편집 바의 열 + , 덮개에서 a의 아래 가장자리를 두 줄 위로
             Ui.Menu(f, "보기", "레이아웃 편집").PerformClick();
             Assert.True(Ui.Get<Panel>(f, "_editBar").Visible);

@@ -75,7 +75,7 @@ sealed partial class MainForm : Form
             for (int j = i + 1; j < _tabs.Count; j++)
             {
                 var a = _tabs[i]; var b = _tabs[j];
-                if (a.Placed && b.Placed && a.Col < b.Col + b.ColSpan && b.Col < a.Col + a.ColSpan && a.Row < b.Row + b.RowSpan && b.Row < a.Row + a.RowSpan)
+                if (a.Placed && b.Placed && Ov(a, b))
                     return true;
             }
         return false;

@@ -528,15 +528,8 @@ internal sealed partial class MainForm : Form
         // Queued messages for the old id are moved to the new one so they still reach this tab.
         foreach (var q in _queue.Where(q => q.SessionId == oldSid)) q.SessionId = t.SessionId;  // 대기 메시지 보존
         SaveQueue();
-        try { t.Pty?.Dispose(); } catch { }
-        // The old PTY is disposed and its whole process tree killed before a new one starts.
-        // Ready stays set: the page sends "ready" only once, and the new CLI starts right below.
-        try { if (t.Pid > 0) System.Diagnostics.Process.GetProcessById(t.Pid).Kill(entireProcessTree: true); } catch { }
-        t.Pty = null;
-        Exec(t, "term&&term.reset()");
-        // The PTY restarts at the last known size with a floor of 20×5, so LastCols of 0 gives 20
-        // columns.
-        StartPty(t, (short)Math.Max(20, t.LastCols), (short)Math.Max(5, t.LastRows));
+        // Ready stays set: the page sends "ready" only once, and the new CLI starts right away.
+        RestartPty(t);
         SaveLayout();
         FlashStatus("'" + t.Name + "' 대화를 새로 시작했어요 — 이전 대화는 보관돼요");
     }
@@ -551,15 +544,16 @@ internal sealed partial class MainForm : Form
         FlashStatus("모든 세션 다시 시작 — 대화는 이어져요");
     }
 
-    /// <summary>같은 세션 id로 CLI만 다시 띄운다.</summary>
+    /// <summary>탭의 세션 id로 CLI만 다시 띄운다 (다시 시작은 같은 id, 새 대화는 새 id).</summary>
     private void RestartPty(TabInfo t)
     {
         try { t.Pty?.Dispose(); } catch { }
         try { if (t.Pid > 0) System.Diagnostics.Process.GetProcessById(t.Pid).Kill(entireProcessTree: true); } catch { }
-        // Unlike a new conversation, SessionId is kept, so the restarted session continues the
-        // same conversation. Ready is not cleared here.
+        // The old PTY is disposed and its whole process tree killed before a new one starts.
         t.Pty = null;
         Exec(t, "term&&term.reset()");
+        // The PTY restarts at the last known size with a floor of 20×5, so LastCols of 0 gives 20
+        // columns.
         StartPty(t, (short)Math.Max(20, t.LastCols), (short)Math.Max(5, t.LastRows));
     }
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 
 namespace memo_gallebex3.Tests;
 
@@ -79,11 +80,14 @@ public class EditTests
             t.View!.PressKey(Keys.Control | Keys.C);
             Ui.Wait(() => Clipboard.GetText().Contains("stand-in") && Clipboard.GetText().Contains("\n> "), what: "모두 복사");
 
-            // Gallebex 세션은 클립보드 글을 받지 않는다 (ESC v만)
-            Clipboard.SetText("zzz");
+            // Gallebex 세션은 ESC v만 받고, CLI가 클립보드를 스스로 읽어 프롬프트에 입력한다 → 대화 기록
+            var copied = Clipboard.GetText();
             Ui.Menu(f, "편집", "붙여넣기").PerformClick();
-            Ui.Type(t, "q");
-            Ui.Wait(() => Ui.Pane(t).Contains("#1: you asked \"q\""), what: "붙여넣기 없이 q");
+            Ui.Type(t, " q");
+            var projects = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".gallebex", "projects");
+            string Log() => Directory.Exists(projects) ? string.Concat(Directory.GetFiles(projects, t.SessionId + ".jsonl", SearchOption.AllDirectories).Select(File.ReadAllText)) : "";
+            Ui.Wait(() => Log().EndsWith("\n"), what: "대화 기록");
+            Assert.Equal(copied + " q", JsonDocument.Parse(Log()).RootElement.GetProperty("prompt").GetString());
             Assert.DoesNotContain("pastetext", Ui.Pane(t));
 
             // 다른 세션: 클립보드 글이 pastetext 메시지로 페이지에 가고, 페이지가 그것을 입력한다

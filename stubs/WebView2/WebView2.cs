@@ -3,8 +3,9 @@
 // term page the terminal's text and a last line with the last other message the app posted; elsewhere
 // the address). On the term page it plays the page: "ready" once loaded and shown and "r" on resize, with
 // columns and rows from a fixed 8×17 px cell; "focus" on a click or focus, "blur" when the keyboard
-// leaves; "i" for keys; "paste" for Ctrl+V; "copy" for Ctrl+C over a selection. Tests drive it through
-// TypeText, PressKey, ClickPage and LeavePage; the messages reach the app later, on the UI thread.
+// leaves; "i" for keys and every typed character; "nav" for the keys the page hands to the app; "paste"
+// for Ctrl+V; "copy" for Ctrl+C over a selection. Tests drive it through TypeText, PressKey, ClickPage
+// and LeavePage; the messages reach the app later, on the UI thread.
 using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms;
@@ -36,6 +37,7 @@ public class WebView2 : Control
         var sel = CoreWebView2?.Term?.GetSelection() ?? "";
         if (k == (Keys.Control | Keys.V)) { CoreWebView2?.Send(new { k = "paste" }); return true; }
         if (k == (Keys.Control | Keys.C) && sel != "") { CoreWebView2?.Send(new { k = "copy", text = sel }); return true; }
+        if (NavOf(k) is { } nav) { CoreWebView2?.Send(nav); return true; }
         string? d = k switch
         {
             Keys.Enter => "\r",
@@ -53,6 +55,25 @@ public class WebView2 : Control
         };
         if (d != null) TypeText(d);
         return d != null;
+    }
+
+    /// <summary>The page's navOf: a key it hands to the app as a "nav" message, else null.</summary>
+    static object? NavOf(Keys k)
+    {
+        Keys code = k & Keys.KeyCode;
+        return (k & Keys.Modifiers, code) switch
+        {
+            (Keys.Control, Keys.Tab) => new { k = "nav", a = "next" },
+            (Keys.Control | Keys.Shift, Keys.Tab) => new { k = "nav", a = "prev" },
+            (Keys.Control, Keys.D0) => new { k = "nav", a = "last" },
+            (Keys.Control, >= Keys.D1 and <= Keys.D9) => new { k = "nav", a = "idx", n = code - Keys.D0 },
+            (Keys.Alt, Keys.Left or Keys.Right or Keys.Up or Keys.Down) => new { k = "nav", a = "dir", d = code.ToString().ToLowerInvariant() },
+            (Keys.Alt, Keys.Z) => new { k = "nav", a = "zoom" },
+            (Keys.Control | Keys.Shift, Keys.D) => new { k = "nav", a = "dup" },
+            (Keys.Control | Keys.Shift, Keys.L) => new { k = "nav", a = "preset" },
+            (Keys.None, Keys.F2) => new { k = "nav", a = "rename" },
+            _ => null,
+        };
     }
 
     internal void ClickPage() { _focus = false; Focus(); HasKeyboard(true); }
@@ -83,7 +104,8 @@ public class WebView2 : Control
     }
 
     // ---- WinForms plumbing ----
-    protected override bool IsInputKey(Keys keyData) => (keyData & Keys.Alt) == 0;
+    protected override bool IsInputKey(Keys keyData) => (keyData & Keys.Alt) == 0 || NavOf(keyData) != null;
+    protected override bool IsInputChar(char charCode) => true; // all typing goes to the page, not to menu mnemonics
     protected override void OnKeyDown(KeyEventArgs e) { base.OnKeyDown(e); if (!e.Handled && PressKey(e.KeyData)) e.Handled = e.SuppressKeyPress = true; }
     protected override void OnKeyPress(KeyPressEventArgs e) { base.OnKeyPress(e); if (!e.Handled && !char.IsControl(e.KeyChar)) TypeText(e.KeyChar.ToString()); }
     protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); ClickPage(); }

@@ -474,7 +474,7 @@ sealed partial class MainForm : Form
                 int i = txt.LastIndexOf("Set model to", StringComparison.Ordinal);
                 if (i >= 0)
                 {
-                    string seg = txt.Substring(i, Math.Min(60, txt.Length - i));
+                    string seg = txt.Substring(i, Math.Min(60, txt.Length - i)).Split('\r', '\n')[0];
                     string? found = seg.Contains("Opus") ? "opus" : seg.Contains("Fable") ? "fable"
                         : seg.Contains("Sonnet") ? "sonnet" : seg.Contains("Haiku") ? "haiku" : null;
                     if (found != null) t.Model = found;

@@ -199,11 +199,12 @@ public class ViewTests
         {
             var t = Ui.Tabs(f)[0];
             var model = Ui.Menu(f, "모델");
-            Ui.Menu(f, "모델", "Opus").PerformClick();
-            Ui.Wait(() => Ui.Pane(t).Contains("Set model to Opus"), what: "모델 바뀜");
-            Assert.Equal(new[] { "Opus" }, Checked(model));
+            Ui.Menu(f, "모델", "Haiku").PerformClick();
+            Ui.Wait(() => Ui.Pane(t).Contains("Set model to Haiku"), what: "모델 바뀜");
+            Assert.Equal(new[] { "Haiku" }, Checked(model));
             Ui.Menu(f, "모델", "모델 선택창 열기").PerformClick();
             Ui.Wait(() => Ui.Pane(t).Contains("Models: Opus, Fable, Sonnet, Haiku"), what: "모델 목록");
+            Assert.Equal(new[] { "Haiku" }, Checked(model));   // 뒤 줄에 나온 Opus는 바뀐 모델이 아니다
             var c = AddCustom(f, "cat");
             Ui.Menu(f, "모델", "Haiku").PerformClick();
             Assert.Equal("모델 선택은 Gallebex 세션에서만", Ui.Status(f));

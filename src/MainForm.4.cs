@@ -465,7 +465,7 @@ var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw)
         BackColor = d.Window;
         _menu.BackColor = d.MenuBg;
         _menu.Renderer = d.Dark ? new DarkMenuRenderer() : new ToolStripProfessionalRenderer();
-        SetMenuFg(_menu.Items, d.MenuFg);
+        SetMenuFg(_menu.Items, d.MenuFg, _menu.Renderer);
         _tabStrip.SetTheme(d.TabBg, d.TabSel, d.TabUnsel, d.TabText, d.TabAccent, d.TabCloseGray, d.TabCloseCircle, d.TabPlusGray);
         _statusBar.BackColor = d.StatusBg;
         _rightLbl.ForeColor = d.StatusRight;
@@ -495,14 +495,15 @@ var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw)
     }
 
     /// <summary>
-    /// Recurses into drop-down items, so every submenu level gets the same colour.
+    /// Recurses into drop-down items, so every submenu level gets the same colour and the bar's
+    /// renderer (Mono does not hand it on to the drop-downs as Windows does).
     /// </summary>
-    private static void SetMenuFg(ToolStripItemCollection items, Color fg)
+    private static void SetMenuFg(ToolStripItemCollection items, Color fg, ToolStripRenderer r)
     {
         foreach (ToolStripItem it in items)
         {
             it.ForeColor = fg;
-            if (it is ToolStripMenuItem m && m.HasDropDownItems) SetMenuFg(m.DropDownItems, fg);
+            if (it is ToolStripMenuItem m && m.HasDropDownItems) { m.DropDown.Renderer = r; SetMenuFg(m.DropDownItems, fg, r); }
         }
     }
 

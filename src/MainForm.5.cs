@@ -293,7 +293,7 @@ internal sealed partial class MainForm : Form
             }
             wsMenu.DropDownItems.Add(del);
         }
-        if (_design.Dark) SetMenuFg(wsMenu.DropDownItems, _design.MenuFg);
+        if (_design.Dark) SetMenuFg(wsMenu.DropDownItems, _design.MenuFg, _menu.Renderer);
     }
 
     /// <summary>

@@ -19,6 +19,10 @@ public class ViewTests
         return m.DropDownItems.OfType<ToolStripMenuItem>().Where(i => i.Checked).Select(i => i.Text).ToArray();
     }
 
+    /// <summary>메뉴의 모든 단계의 드롭다운.</summary>
+    static IEnumerable<ToolStripDropDown> Drops(ToolStripItemCollection items)
+        => items.OfType<ToolStripMenuItem>().Where(m => m.HasDropDownItems).SelectMany(m => Drops(m.DropDownItems).Prepend(m.DropDown));
+
     /// <summary>파일 > 새 탭에서 직접 입력 명령 세션을 하나 더.</summary>
     static TabInfo AddCustom(MainForm f, string cmd)
     {
@@ -72,6 +76,9 @@ public class ViewTests
             {
                 Ui.Menu(f, "서식", "앱 디자인", d.Name).PerformClick();
                 Is(d.MenuBg, f.MainMenuStrip.BackColor);
+                var r = f.MainMenuStrip.Renderer;
+                Assert.Equal(d.Dark, r is DarkMenuRenderer);
+                Assert.All(Drops(f.MainMenuStrip.Items), dd => Assert.Same(r, dd.Renderer));
                 Is(d.MenuFg, Ui.Menu(f, "모델", "Opus").ForeColor);
                 Is(d.TabBg, Ui.Get<TabStrip>(f, "_tabStrip").BackColor);
                 Is(d.StatusBg, Ui.Get<Panel>(f, "_statusBar").BackColor);

@@ -2,9 +2,9 @@
 # 빠진 것을 설치하고, 빌드하고, 테스트를 돌린다 (Debian · Mono · Xvfb).
 set -e
 cd "$(dirname "$0")"
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v gcc >/dev/null || ! command -v curl >/dev/null || ! command -v xclip >/dev/null; then
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v gcc >/dev/null || ! command -v curl >/dev/null || ! command -v xclip >/dev/null || ! command -v osslsigncode >/dev/null; then
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb curl gcc xclip >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb curl gcc xclip osslsigncode >/dev/null
 fi
 dotnet build tests/memo_gallebex3.Tests.csproj -nologo -v q -clp:ErrorsOnly
 runner=$(echo ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace memo_gallebex3;
@@ -35,7 +36,8 @@ internal static class Updater
     public static async Task<Info> FetchAsync()
         => ParseInfo(await _http.GetStringAsync(VersionUrl));
 
-    /// <summary>setup.exe를 받아 실행(자기 자신은 덮어쓸 수 없으므로 설치 전용 프로세스가 대신 진행).</summary>
+    /// <summary>setup.exe를 받아 서명을 확인한 뒤 실행(자기 자신은 덮어쓸 수 없으므로 설치 전용 프로세스가 대신 진행).
+    /// 서명이 없거나 맞지 않으면 실행하지 않고 false.</summary>
     public static async Task<bool> DownloadAndApplyAsync(string url)
     {
         string dir = Path.Combine(Path.GetTempPath(), "memo_gallebex3_update");
@@ -49,7 +51,37 @@ internal static class Updater
             using var dst = File.Create(setup);
             await src.CopyToAsync(dst);
         }
+        if (!Signed(setup)) return false;
         Process.Start(new ProcessStartInfo { FileName = setup, UseShellExecute = true });
         return true;
+    }
+
+    // Authenticode 확인(WinVerifyTrust): 서명, 파일 해시, 믿을 수 있는 인증서 체인이 모두 맞으면 0
+    static readonly Guid VerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");   // WINTRUST_ACTION_GENERIC_VERIFY_V2
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref TrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct TrustFile { public int Size; public string Path; public IntPtr File, Subject; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct TrustData
+    {
+        public int Size; public IntPtr Policy, Sip; public int Ui, Revocation, Choice; public IntPtr FileInfo;
+        public int StateAction; public IntPtr State, Url; public int ProvFlags, UiContext; public IntPtr Settings;
+    }
+
+    static bool Signed(string file)
+    {
+        var fi = new TrustFile { Size = Marshal.SizeOf<TrustFile>(), Path = file };
+        IntPtr p = Marshal.AllocHGlobal(fi.Size);
+        Marshal.StructureToPtr(fi, p, false);
+        try
+        {
+            var d = new TrustData { Size = Marshal.SizeOf<TrustData>(), Ui = 2, Choice = 1, FileInfo = p };   // WTD_UI_NONE, WTD_CHOICE_FILE
+            return WinVerifyTrust(IntPtr.Zero, VerifyV2, ref d) == 0;
+        }
+        finally { Marshal.DestroyStructure<TrustFile>(p); Marshal.FreeHGlobal(p); }
     }
 }

@@ -82,6 +82,7 @@ public class AppTests
     {
         var f = Ui.Open();
         var real = Ui.Field(typeof(Updater), "_http");
+        var realDl = Ui.Field(typeof(Updater), "_dl");
         try
         {
             string? box = null;
@@ -97,12 +98,20 @@ public class AppTests
             Ui.Wait(() => box != null, what: "업데이트 안내");
             Assert.Contains("새 버전 v99.0.0", box);
             Assert.Equal(Today + (DateTime.Now.Hour < 12 ? "-AM" : "-PM"), UiJson().GetProperty("LastUpdatePromptKey").GetString());
+            // 받은 설치 파일은 서명이 맞을 때만 실행: 서명 없는 파일이면 실패 안내, 앱은 그대로
+            Ui.Set(typeof(Updater), "_dl", new HttpClient(new Canned("#!/bin/sh\necho unsigned")));
+            box = null;
+            Ui.AnswerBox(DialogResult.Yes);
+            Ui.AnswerBox(DialogResult.OK, s => box = s);
+            Ui.Menu(f, "파일", "업데이트 확인").PerformClick();
+            Ui.Wait(() => box != null, what: "적용 실패 안내");
+            Assert.Contains("업데이트 적용에 실패했어요", box);
             Ui.AnswerBox(DialogResult.No);
             Ui.Call(f, "AutoUpdateCheck");
             Ui.Pump(300);
             Assert.True(Ui.Pending);
         }
-        finally { Ui.Set(typeof(Updater), "_http", real); Ui.Quit(f); }
+        finally { Ui.Set(typeof(Updater), "_http", real); Ui.Set(typeof(Updater), "_dl", realDl); Ui.Quit(f); }
     }
 
     [Fact]

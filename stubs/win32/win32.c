@@ -1,9 +1,10 @@
-/* 대역: Windows의 kernel32/user32/dwmapi/secur32 중 앱이 부르는 것만 흉내 낸다 — Mono로 Linux에서
- * 돌리기 위해. 한 소스로 libkernel32.so 등 네 개를 만든다 (stubs/install.sh).
+/* 대역: Windows의 kernel32/user32/dwmapi/secur32/wintrust 중 앱이 부르는 것만 흉내 낸다 — Mono로 Linux에서
+ * 돌리기 위해. 한 소스로 libkernel32.so 등 다섯 개를 만든다 (stubs/install.sh).
  * kernel32 = ConPtySession이 쓰는 의사 콘솔 호출을 forkpty 위에: 프로세스가 뜨면 앱 쪽 파이프
  * 끝(입력 쓰기, 출력 읽기)을 pty master로 바꿔 끼운다. 자식이 끝나면 읽기가 EIO → ReadFile 실패. */
 #define _GNU_SOURCE
 #include <errno.h>
+#include <fcntl.h>
 #include <pty.h>
 #include <signal.h>
 #include <stdint.h>
@@ -147,3 +148,21 @@ int ShowWindow(void *w, int cmd) { return 0; }
 int SetForegroundWindow(void *w) { return 0; }
 int DwmSetWindowAttribute(void *w, int attr, void *val, int size) { return 0; }
 int GetUserNameExW(int fmt, uint16_t *buf, uint32_t *size) { return 0; }
+
+/* wintrust = WinVerifyTrust(파일)만: Authenticode 서명·파일 해시·인증서 체인 확인은 Debian의 osslsigncode verify가 한다 */
+typedef struct { uint32_t cb; const uint16_t *path; void *file, *subject; } WINTRUST_FILE_INFO;
+typedef struct { uint32_t cb; void *policy, *sip; uint32_t ui, revoke, choice; WINTRUST_FILE_INFO *file; } WINTRUST_DATA;
+int32_t WinVerifyTrust(void *w, void *action, WINTRUST_DATA *d) {
+    char *f = u8(d->file->path);
+    int st = -1;
+    pid_t pid = fork();
+    if (pid == 0) {
+        int n = open("/dev/null", O_WRONLY);
+        dup2(n, 1); dup2(n, 2);
+        execlp("osslsigncode", "osslsigncode", "verify", "-in", f, (char *)NULL);
+        _exit(127);
+    }
+    if (pid > 0) waitpid(pid, &st, 0);
+    free(f);
+    return WIFEXITED(st) && WEXITSTATUS(st) == 0 ? 0 : (int32_t)0x800B0100;   /* TRUST_E_NOSIGNATURE */
+}

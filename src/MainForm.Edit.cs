@@ -602,10 +602,12 @@ internal sealed partial class MainForm
         var left = _tabs.Where(p => !ReferenceEquals(p, t) && p.Col + p.ColSpan == oldLeft && RowsOverlap(p, t)).ToList();
         if (newLeft < oldLeft)     // 키우기(판 가득이면 겹침): 왼쪽 도구창이 붙어서 줄어들거나 밀려나 연쇄
         {
-            // Each neighbour must keep one column. With no neighbours, growth is limited only by
-            // column 0. Example: oldLeft 3, newLeft 1 and a neighbour with span 2 give d = min(2,
-            // 1) = 1.
-            int d = left.Count > 0 ? Math.Min(oldLeft - newLeft, left.Min(p => p.ColSpan - 1)) : Math.Min(oldLeft - newLeft, oldLeft);
+            // Each neighbour must keep one column. With no neighbours, growth stops at the right
+            // edge of the nearest tile to the left in shared rows, else at column 0. Example:
+            // oldLeft 3, newLeft 1 and a neighbour with span 2 give d = min(2, 1) = 1.
+            int d = left.Count > 0 ? Math.Min(oldLeft - newLeft, left.Min(p => p.ColSpan - 1))
+                : Math.Min(oldLeft - newLeft, oldLeft - _tabs.Where(p => !ReferenceEquals(p, t) && RowsOverlap(p, t) && p.Col + p.ColSpan <= oldLeft)
+                                                             .Select(p => p.Col + p.ColSpan).DefaultIfEmpty(0).Max());
             if (d <= 0) return;   // 키울 방향이 하나도 없으면 그대로
             foreach (var q in left) q.ColSpan -= d;
             t.Col -= d; t.ColSpan += d;

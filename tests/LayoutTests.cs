@@ -233,6 +233,9 @@ public class LayoutTests
             Assert.Equal(("0,0,1,2", "1,0,5,2"), (P(t[0]), P(t[1])));
             Ui.Call(f, "ResizeLeftEdge", t[1], 4);
             Assert.Equal(("0,0,4,2", "4,0,2,2"), (P(t[0]), P(t[1])));
+            Lay(f, 8, 4, "0,0,2,2", "3,0,3,2", "");   // 빈 열 너머의 타일까지만
+            Ui.Call(f, "ResizeLeftEdge", t[1], 0);
+            Assert.Equal(("0,0,2,2", "2,0,4,2"), (P(t[0]), P(t[1])));
             // 아래: 두 이웃이 함께 밀리고, 이웃이 없으면 아래 타일까지
             Lay(f, 8, 4, "0,0,4,1", "0,1,2,3", "2,1,2,2");
             Ui.Call(f, "ResizeBottomEdge", t[0], 4);

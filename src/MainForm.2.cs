@@ -230,7 +230,7 @@ sealed partial class MainForm : Form
             cv.Navigate($"https://memoclaude3.local/term.html?build={_winBuild}&skin={_ui.Skin}&fs={_fsize}&agent={t.Agent}" +
                 (_ui.QuestionColor != null ? "&qc=" + Uri.EscapeDataString(_ui.QuestionColor) : ""));
         }
-        catch { }
+        catch (Exception ex) { FlashStatus($"'{t.Name}' 화면을 열지 못했어요 — {ex.Message}"); }
         RelayoutView();
     }
 

@@ -428,7 +428,11 @@ internal sealed partial class MainForm : Form
             return;
         }
         if (ReferenceEquals(_cur, t))
+        {
             _cur = _tabs[Math.Max(0, idx - 1)];
+            UpdateTitle();
+            RefreshPermChecks();
+        }
         RebuildTabStrip();
         RelayoutView();
         if (save) SaveLayout();

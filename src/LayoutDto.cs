@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace memo_gallebex3
 {
     /// <summary>

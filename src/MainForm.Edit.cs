@@ -8,11 +8,6 @@
  * on release. Splitter drags share _splDrag/_splTile/_splVertical, and edit drags share
  * _dragPane/_dragRect/_dragMode/_dragShift between the down, move and up handlers.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Forms;
-using System.Drawing;
 using System.Drawing.Drawing2D;
 
 namespace memo_gallebex3;

@@ -11,9 +11,7 @@ using System.Text;
 using System.Text.Json;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace memo_gallebex3;
 

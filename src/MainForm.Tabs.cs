@@ -7,17 +7,7 @@
  * SwitchTo in tab mode and SetCur in grid mode. Most changes end with SaveLayout and ScheduleCover
  * so the layout is kept and the view is redrawn.
  */
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.IO;
-using System.Linq;
-using System.Net.WebSockets;
 using System.Text;
-using System.Text.Json;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace memo_gallebex3;
 

@@ -8,11 +8,8 @@
  * ms later by a carriage return on a pool thread, so multi-line text is submitted as one message.
  * A 20-second timer probes the network and drains the queue whenever it finds the app online.
  */
-using System.IO;
 using System.Text;
 using System.Text.Json;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using WinFormsTimer = System.Windows.Forms.Timer;
 
 namespace memo_gallebex3;

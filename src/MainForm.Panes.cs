@@ -123,10 +123,10 @@ internal sealed partial class MainForm : Form
                 "web" => "🌐 " + t.Name,
                 _ => t.Name
             };
-            bool isPreview = !IsBrowser(t);
+            bool showLink = !IsBrowser(t);
             // Space reserved on the right: 76 scaled px when IsBrowser is false (link, pin and
             // close icons), 52 otherwise (pin and close only).
-            int rw = Sc(isPreview ? 76 : 52);
+            int rw = Sc(showLink ? 76 : 52);
             int cw = 0;
             // The cover count, when present, sits just left of the reserved icons, and its width
             // cw is taken out of the title rectangle below.
@@ -143,7 +143,7 @@ internal sealed partial class MainForm : Form
 var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw), band.Height);
             using (var f = new Font("맑은 고딕", 9.5f, FontStyle.Bold))
                 TextRenderer.DrawText(g, name, f, r, _design.BandText, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
-            if (isPreview)
+            if (showLink)
             {
                 using (var f = new Font("Segoe UI Emoji", 9f))
                     TextRenderer.DrawText(g, "🔗", f, new Rectangle(band.Width - Sc(72), 0, Sc(22), band.Height), _design.Dark ? C(107, 115, 126) : C(154, 160, 166), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);

@@ -73,13 +73,13 @@ sealed partial class MainForm : Form
             for (int j = i + 1; j < _tabs.Count; j++)
             {
                 var a = _tabs[i]; var b = _tabs[j];
-                if (a.Placed && b.Placed && Ov(a, b))
+                if (a.Placed && b.Placed && Overlaps(a, b))
                     return true;
             }
         return false;
     }
 
-    static bool Ov(TabInfo a, TabInfo b) =>
+    static bool Overlaps(TabInfo a, TabInfo b) =>
         a.Col < b.Col + b.ColSpan && b.Col < a.Col + a.ColSpan && a.Row < b.Row + b.RowSpan && b.Row < a.Row + a.RowSpan;
 
     /// 그 자리에 타일이 들어가는가 (격자 안이고 배치된 다른 타일과 겹치지 않음)
@@ -114,13 +114,13 @@ sealed partial class MainForm : Form
         var all = _tabs.Where(p => p != moved && p.Placed).ToList();
         for (int guard = 0; guard < 100; guard++)
         {
-            var victim = all.FirstOrDefault(p => Ov(p, moved));
+            var victim = all.FirstOrDefault(p => Overlaps(p, moved));
             if (victim == null)
             {
                 // moved와 겹치는 타일이 없으면 나머지 타일끼리 겹친 쌍을 찾아 해소 (영구 겹침 방지)
                 for (int i = 0; i < all.Count && victim == null; i++)
                     for (int j = i + 1; j < all.Count; j++)
-                        if (Ov(all[i], all[j])) { victim = all[j]; break; }
+                        if (Overlaps(all[i], all[j])) { victim = all[j]; break; }
             }
             if (victim == null) break;
             var spot = FindFreeSpotFor(victim, _tabs.Where(x => x != victim));
@@ -258,10 +258,10 @@ sealed partial class MainForm : Form
                 break;
             case "i":
                 t.LastInputTick = Environment.TickCount64;
-                var cap = root.GetProperty("d").GetString() ?? "";
-                t.Pty?.Write(Encoding.UTF8.GetBytes(cap));
+                var input = root.GetProperty("d").GetString() ?? "";
+                t.Pty?.Write(Encoding.UTF8.GetBytes(input));
                 // 후크의 "입력 생성" 신호 — 포커스 리포트(\x1b[I \x1b[O) 제외
-                if (t.HookState == 3 && cap != "\x1b[I" && cap != "\x1b[O")
+                if (t.HookState == 3 && input != "\x1b[I" && input != "\x1b[O")
                 {
                     t.HookState = 1; t.HookTick = t.LastInputTick;
                 }

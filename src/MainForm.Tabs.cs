@@ -684,8 +684,8 @@ internal sealed partial class MainForm : Form
         int rows = (int)Math.Ceiling((double)n / cols);
         if (_gridCols < cols) _gridCols = cols;
         if (_gridRows < rows) _gridRows = rows;
-        // Despite its name, colBuckets holds the row bands. Each band is a run of grid rows.
-        var colBuckets = Partition(_gridRows, rows);   // each grid row band gets its width
+        // Each band is a run of grid rows.
+        var rowBands = Partition(_gridRows, rows);   // each grid row band gets its width
         int idx = 0;
         for (int r = 0; r < rows; r++)
         {
@@ -699,7 +699,7 @@ internal sealed partial class MainForm : Form
             {
                 var t = _tabs[idx];
                 t.Col = rowCells[c].start; t.ColSpan = rowCells[c].size;
-                t.Row = colBuckets[r].start; t.RowSpan = colBuckets[r].size;
+                t.Row = rowBands[r].start; t.RowSpan = rowBands[r].size;
                 t.Placed = true;
                 idx++;
             }

@@ -333,7 +333,7 @@ internal sealed partial class MainForm : Form
         RebuildWorkspaceMenu(wsMenu);
 
         // 파일
-        _menu.Items.Add(Top("파일(&F)",
+        _menu.Items.Add(TopMenu("파일(&F)",
             Item("새 탭(&T)", (_, _) => NewTabFlow(), Keys.Control | Keys.T),
             Item("탭 닫기(&W)", (_, _) => CloseCurrentTab(), Keys.Control | Keys.W),
             Item("세션 복제 · 같은 폴더(&D)", (_, _) => DuplicateTab(), Keys.Control | Keys.Shift | Keys.D),
@@ -351,7 +351,7 @@ internal sealed partial class MainForm : Form
             Item("끝내기(&X)", (_, _) => ReallyQuit(finalCleanup: true))));
 
         // 편집
-        var edit = Top("편집(&E)",
+        var edit = TopMenu("편집(&E)",
             Item("복사(&C)", (_, _) => CopySelection()),
             Item("붙여넣기(&P)", (_, _) => PasteToTab(_cur)),
             Sep(),
@@ -389,7 +389,7 @@ internal sealed partial class MainForm : Form
             _skinItems.Add(item);
             skin.DropDownItems.Add(item);
         }
-        _menu.Items.Add(Top("서식(&O)",
+        _menu.Items.Add(TopMenu("서식(&O)",
             Item("글꼴 크게", (_, _) => SetFont(_fsize + 1), Keys.Control | Keys.Oemplus),
             Item("글꼴 작게", (_, _) => SetFont(_fsize - 1), Keys.Control | Keys.OemMinus),
             Item("기본 크기", (_, _) => SetFont(12)),
@@ -410,7 +410,7 @@ internal sealed partial class MainForm : Form
         _decoyMenuItem = Item("가림막에 메모 표시 (데코이)", (_, _) => SetDecoy(!_ui.DecoyEnabled));
         _decoyMenuItem.Checked = _ui.DecoyEnabled;
         _remoteMenuItem = Item("원격으로 보기 (현재 탭)", (_, _) => ToggleRemotePreview());
-        var viewMenu = Top("보기(&V)",
+        var viewMenu = TopMenu("보기(&V)",
             _remoteMenuItem,
             Item("에이전트 보기(대시보드)(&G)", (_, _) => ShowDashboard(), Keys.Control | Keys.G),
             Sep(),
@@ -439,7 +439,7 @@ internal sealed partial class MainForm : Form
         _menu.Items.Add(viewMenu);
 
         // 모델
-        var model = Top("모델(&M)",
+        var model = TopMenu("모델(&M)",
             ModelItem("Default", "", "/model"),
             ModelItem("Opus", "opus", "/model opus"),
             ModelItem("Fable", "fable", "/model fable"),
@@ -465,7 +465,7 @@ internal sealed partial class MainForm : Form
         _menu.Items.Add(model);
 
         // 권한
-        var perm = Top("권한(&P)");
+        var perm = TopMenu("권한(&P)");
         // A disabled item that only serves as a heading.
         var curLbl = Item("이 탭의 권한 (Shift+Tab 순환)", (_, _) => { });
         curLbl.Enabled = false;
@@ -488,7 +488,7 @@ internal sealed partial class MainForm : Form
         RefreshPermChecks();
 
         // 창
-        _menu.Items.Add(Top("창(&W)",
+        _menu.Items.Add(TopMenu("창(&W)",
             Nav("다음 세션", "Ctrl+Tab", (_, _) => NavStep(1)),
             Nav("이전 세션", "Ctrl+Shift+Tab", (_, _) => NavStep(-1)),
             Nav("직전 세션 토글", "Ctrl+0", (_, _) => NavLast()),
@@ -502,7 +502,7 @@ internal sealed partial class MainForm : Form
             Item("기억한 위치·크기로", (_, _) => RestoreWindow())));
 
         // 도움말
-        _menu.Items.Add(Top("도움말(&H)",
+        _menu.Items.Add(TopMenu("도움말(&H)",
             Item("라이선스 / 키 입력…", (_, _) => ShowLicenseDialog()),
             Sep(),
             Item("메모 정보", (_, _) => MessageBox.Show("메모 — Gallebex Code를 진짜 터미널로 앱에 임베드(.NET + WebView2 + xterm.js).", "메모",
@@ -513,7 +513,7 @@ internal sealed partial class MainForm : Form
     /// With no children, the dropdown stays empty for the caller to fill, as the Permissions menu
     /// does.
     /// </summary>
-    private static ToolStripMenuItem Top(string text, params ToolStripItem[] children)
+    private static ToolStripMenuItem TopMenu(string text, params ToolStripItem[] children)
     {
         var m = new ToolStripMenuItem(text);
         if (children.Length > 0) m.DropDownItems.AddRange(children);

@@ -239,7 +239,7 @@ var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw)
         var t = _cur;
         if (t == null || t.Pty == null) return;
         if (t.Agent != "gallebex") { FlashStatus("권한 모드는 Gallebex 세션에서만"); return; }
-        int steps = (((target - t.PermIndex) % 4) + 4) % 4;
+        int steps = (((target - t.PermIndex) % PermCount) + PermCount) % PermCount;
         SendShiftTabs(t, steps);
         t.PermIndex = target;
         RefreshPermChecks();
@@ -254,7 +254,7 @@ var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw)
         if (t == null || t.Pty == null) return;
         if (t.Agent != "gallebex") { FlashStatus("권한 모드는 Gallebex 세션에서만"); return; }
         SendShiftTabs(t, 1);
-        t.PermIndex = (t.PermIndex + 1) % 4;
+        t.PermIndex = (t.PermIndex + 1) % PermCount;
         RefreshPermChecks();
     }
 

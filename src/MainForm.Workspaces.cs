@@ -101,7 +101,7 @@ internal sealed partial class MainForm : Form
             (0x0003u, Keys.M, "Ctrl+Alt+M"),
             (0x0006u, Keys.H, "Ctrl+Shift+H"),
         };
-        // Tries each combo in order under hotkey id 1 and keeps the first that registers. If
+        // Tries each combo in order under hotkey id HK_PANIC and keeps the first that registers. If
         // another program already owns Ctrl+Shift+M, Ctrl+Alt+M is tried, then Ctrl+Shift+H. If
         // all fail, _panicHotkeyName keeps its prior value, and an empty name makes the menu and
         // status texts omit the key.
@@ -109,7 +109,7 @@ internal sealed partial class MainForm : Form
         {
             bool ok = false;
             // An exception from registration counts as failure, and the next combo is tried.
-            try { ok = RegisterHotKey(Handle, 1, cb.mods | 0x4000u, (uint)cb.key); } catch { }
+            try { ok = RegisterHotKey(Handle, HK_PANIC, cb.mods | 0x4000u, (uint)cb.key); } catch { }
             if (ok) { _panicHotkeyName = cb.nm; break; }
         }
         // The menu label names the combo that won, so the user can see which key is live.
@@ -119,16 +119,16 @@ internal sealed partial class MainForm : Form
 
     protected override void OnHandleDestroyed(EventArgs e)
     {
-        // Releases id 1 while the handle still exists, and any failure is ignored.
-        try { UnregisterHotKey(Handle, 1); } catch { }
+        // Releases HK_PANIC while the handle still exists, and any failure is ignored.
+        try { UnregisterHotKey(Handle, HK_PANIC); } catch { }
         base.OnHandleDestroyed(e);
     }
 
     protected override void WndProc(ref Message m)
     {
-        // Only hotkey id 1 toggles the cover. The message is consumed and not passed to the base
+        // Only hotkey id HK_PANIC toggles the cover. The message is consumed and not passed to the base
         // procedure.
-        if (m.Msg == WM_HOTKEY && m.WParam.ToInt32() == 1) { TogglePanic(); return; }
+        if (m.Msg == WM_HOTKEY && m.WParam.ToInt32() == HK_PANIC) { TogglePanic(); return; }
         base.WndProc(ref m);
     }
 

@@ -150,8 +150,8 @@ internal sealed partial class MainForm
         // The hover flag is captured per bar by the lambdas, so each bar tracks its own hover
         // state.
         bool hov = false;
-        s.MouseEnter += (_, __) => { hov = true; s.Invalidate(); };
-        s.MouseLeave += (_, __) => { hov = false; s.Invalidate(); };
+        s.MouseEnter += (_, _) => { hov = true; s.Invalidate(); };
+        s.MouseLeave += (_, _) => { hov = false; s.Invalidate(); };
         s.Paint += (_, e) =>
         {
             // The blue line is drawn only while this bar is hovered or being dragged; otherwise

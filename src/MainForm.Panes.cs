@@ -139,8 +139,8 @@ internal sealed partial class MainForm : Form
                     TextRenderer.DrawText(g, cov, f, new Rectangle(band.Width - rw - cw, 0, cw, band.Height), _design.Dark ? C(138, 147, 160) : C(150, 155, 165), TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
                 }
             }
-// The title gets whatever width is left, but at least Sc(10), and is cut with an ellipsis.
-var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw), band.Height);
+            // The title gets whatever width is left, but at least Sc(10), and is cut with an ellipsis.
+            var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw), band.Height);
             using (var f = new Font("맑은 고딕", 9.5f, FontStyle.Bold))
                 TextRenderer.DrawText(g, name, f, r, _design.BandText, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             if (showLink)
@@ -426,7 +426,7 @@ var r = new Rectangle(Sc(12), 0, Math.Max(Sc(10), band.Width - Sc(12) - rw - cw)
         for (int i = 0; i < 3; i++)
         {
             try { Clipboard.SetText(s); break; }
-            catch { System.Threading.Thread.Sleep(40); }
+            catch { Thread.Sleep(40); }
         }
     }
 

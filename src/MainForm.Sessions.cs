@@ -11,7 +11,7 @@ sealed partial class MainForm : Form
     void BuildEditBar()
     {
         _editBar.Controls.Clear();
-        int dpi = RealDpi(); _editBarDpi = dpi;
+        _editBarDpi = RealDpi();
         _editBar.Height = Px(40);
 
         var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(Px(8), Px(6), 0, 0), BackColor = _editBar.BackColor };
@@ -31,7 +31,7 @@ sealed partial class MainForm : Form
         Button? addBtn = null;
         addBtn = EditBtn("＋ 세션 ▾", () =>
         {
-            addMenu.Show(addBtn!, new System.Drawing.Point(0, addBtn!.Height));
+            addMenu.Show(addBtn!, new Point(0, addBtn!.Height));
         });
         bar.Controls.Add(addBtn);
         bar.Controls.Add(EditBtn("＋ 브라우저", () => CreatePreviewPane(closeEditMode: false), C(31, 138, 63)));
@@ -404,7 +404,7 @@ sealed partial class MainForm : Form
     {
         try
         {
-            var sb = new System.Text.StringBuilder(256);
+            var sb = new StringBuilder(256);
             uint size = 256;
             if (GetUserNameEx(3, sb, ref size) != 0 && sb.Length > 0)
                 return sb.ToString().Trim();

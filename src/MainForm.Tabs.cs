@@ -225,7 +225,7 @@ internal sealed partial class MainForm : Form
         if (existing != null) { GoTo(existing); FlashStatus($"'{parent.Name}' 미리보기로 이동"); return; }
         // The method returns without opening anything when either Pro.Gate or GateNewSession
         // returns false.
-        if (!Pro.Gate(this, $"로컬 웹 미리보기",
+        if (!Pro.Gate(this, "로컬 웹 미리보기",
             "개발 중인 localhost 화면을 세션 바로 옆 패널로 띄우는 기능이에요.\n" +
             "코드를 고치면서 결과를 같은 화면에서 볼 수 있습니다.", RealDpi())) return;
         if (!GateNewSession()) return;

@@ -81,7 +81,7 @@ internal sealed partial class MainForm : Form
         // Blocks on the handle forever. Each signal marshals ShowFromTray onto the UI thread with
         // BeginInvoke, and the loop ends if waiting or BeginInvoke throws, for example once the
         // form handle is gone. IsBackground keeps the thread from holding the process open.
-        var watchThread = new System.Threading.Thread(() =>
+        var watchThread = new Thread(() =>
         {
             while (true)
             {
@@ -197,8 +197,8 @@ internal sealed partial class MainForm : Form
             try { pty.Write(Encoding.UTF8.GetBytes("\x1b[200~" + body + "\x1b[201~")); sent++; } catch { continue; }
             // The carriage return is sent 200 ms later and not awaited, so the loop never waits. A
             // failed CR write is ignored, and the message still counts as sent.
-            _ = System.Threading.Tasks.Task.Run(async () =>
-            { await System.Threading.Tasks.Task.Delay(200); try { pty.Write(new byte[] { 0x0D }); } catch { } });
+            _ = Task.Run(async () =>
+            { await Task.Delay(200); try { pty.Write(new byte[] { 0x0D }); } catch { } });
         }
         FlashStatus(sent + "개 세션에 보냈어요");
     }
@@ -257,7 +257,7 @@ internal sealed partial class MainForm : Form
         {
             return Directory.Exists(WsDir)
                 ? Directory.GetFiles(WsDir, "*.json").Select(Path.GetFileNameWithoutExtension)
-                            .Where(n => !string.IsNullOrEmpty(n)).Cast<string>().OrderBy(n => n).ToArray()
+                            .Where(n => !string.IsNullOrEmpty(n)).OrderBy(n => n).ToArray()
                 : Array.Empty<string>();
         }
         catch { return Array.Empty<string>(); }
@@ -265,8 +265,7 @@ internal sealed partial class MainForm : Form
 
     /// <summary>
     /// The menu is rebuilt from disk on every call: a save entry, then one open entry per file and
-    /// a delete submenu with the same names. Each name is copied to nn so every handler keeps its
-    /// own value.
+    /// a delete submenu with the same names.
     /// </summary>
     private void RebuildWorkspaceMenu(ToolStripMenuItem wsMenu)
     {
@@ -278,15 +277,13 @@ internal sealed partial class MainForm : Form
             wsMenu.DropDownItems.Add(Sep());
             foreach (string n in names)
             {
-                string nn = n;
-                wsMenu.DropDownItems.Add(Item("▶ " + nn, (_, _) => LoadWorkspace(nn)));
+                wsMenu.DropDownItems.Add(Item("▶ " + n, (_, _) => LoadWorkspace(n)));
             }
             wsMenu.DropDownItems.Add(Sep());
             var del = new ToolStripMenuItem("삭제");
             foreach (string n in names)
             {
-                string nn = n;
-                del.DropDownItems.Add(Item(nn, (_, _) => DeleteWorkspace(nn)));
+                del.DropDownItems.Add(Item(n, (_, _) => DeleteWorkspace(n)));
             }
             wsMenu.DropDownItems.Add(del);
         }
@@ -478,8 +475,8 @@ internal sealed partial class MainForm : Form
                 t.LastInputTick = Environment.TickCount64;
                 byte[] data = Encoding.UTF8.GetBytes("\x1b[200~" + q.Text.Replace("\r\n", "\n").TrimEnd('\n') + "\x1b[201~");
                 pty.Write(data);
-                _ = System.Threading.Tasks.Task.Run(async () =>
-                { await System.Threading.Tasks.Task.Delay(200); try { pty.Write(new byte[] { 0x0D }); } catch { } });
+                _ = Task.Run(async () =>
+                { await Task.Delay(200); try { pty.Write(new byte[] { 0x0D }); } catch { } });
                 // Sent items are collected here and removed after the loop, so _queue is not
                 // changed while it is being enumerated.
                 sent.Add(q);

@@ -136,13 +136,11 @@ internal sealed partial class MainForm : Form
     private string? _lastCurId;
     private TabInfo? _zoom;
     private int _presetIdx;
-    private const int BrowserBarH = 34;
     private const int PermCount = 4;
     private TcpListener? _hookSrv;
     private int _hookPort;
     private NotifyIcon? _tray;
     private bool _reallyExit, _trayTipShown;
-    private string _trayText = "";
     /// <summary>
     /// 0x0312 is the Windows message sent when a hotkey registered with RegisterHotKey is pressed;
     /// HK_PANIC is the id passed at registration.

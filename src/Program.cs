@@ -39,7 +39,7 @@ namespace memo_gallebex3
         [STAThread]
         private static void Main(string[] args)
         {
-            // 0.7.0 PTY 진단: exe --pty-test ["명령" ...] → %TEMP%\memo_gallebex3_pty_test.log
+            // PTY 진단: exe --pty-test ["명령" ...] → %TEMP%\memo_gallebex3_pty_test.log
             if (args.Length > 0 && args[0] == "--pty-test")
             {
                 PtyTest(args.Length > 1 ? string.Join(' ', args.Skip(1).ToArray()) : "cmd.exe /c ver & echo PTY_OK & dir /b");
